@@ -62,12 +62,13 @@ namespace MesInterfacelib
                 OracleParameter[] oParams = new OracleParameter[]
                 {
                     oracleHelper.CreateInputParameter("TSN", SN, OracleDbType.NVarchar2),
-                    oracleHelper.CreateInputParameter("TCMD", cmd, OracleDbType.NVarchar2)
+                    oracleHelper.CreateInputParameter("TCMD", cmd, OracleDbType.NVarchar2),
+                    oracleHelper.CreateOutputParameter("O_JSON", OracleDbType.NVarchar2,4000),
+                    oracleHelper.CreateOutputParameter("O_MSG", OracleDbType.NVarchar2,4000)
                 };
                 // The values are read from the dictionary the helper returns, keyed by parameter
-                // name. A missing key throws, which is caught below and reported as return code 2.
+                // name.
                 Dictionary<string, object> result = oracleHelper.ExecuteStoredProcedure("SAJET.SJ_GETSN_INFO_NA", oParams);
-                msg = result["TRES"].ToString();
                 boards_Json = result["O_JSON"].ToString();
                 msg = result["O_MSG"].ToString();
                 // This path returns 1 whenever the procedure call and the dictionary reads
