@@ -141,7 +141,7 @@ namespace MesInterfacelib
                      + "FROM SAJET.G_SN_STATUS A,SAJET.SYS_PROCESS B,SAJET.SYS_PROCESS C "
                      + "WHERE A.PROCESS_ID=B.PROCESS_ID "
                      + "AND A.WIP_PROCESS=C.PROCESS_ID "
-                     + "AND A.SERIAL_NUMBER=:" + "SN";
+                     + "AND A.SERIAL_NUMBER=:SN";
                 OracleParameter[] oParams = new OracleParameter[]
                 {
                     oracleHelper.CreateInputParameter("SN", SN, OracleDbType.NVarchar2)
@@ -179,7 +179,7 @@ namespace MesInterfacelib
             try
             {
                 string SN = GetSNorKeypartsSN(sn);
-                string sql = "SELECT B.TERMINAL_NAME FROM SAJET.G_SN_STATUS A,SAJET.SYS_TERMINAL B WHERE A.TERMINAL_ID=B.TERMINAL_ID AND A.SERIAL_NUMBER=:" + "SN";
+                string sql = "SELECT B.TERMINAL_NAME FROM SAJET.G_SN_STATUS A,SAJET.SYS_TERMINAL B WHERE A.TERMINAL_ID=B.TERMINAL_ID AND A.SERIAL_NUMBER=:SN";
                 OracleParameter[] oParams = new OracleParameter[]
                 {
                     oracleHelper.CreateInputParameter("SN", SN, OracleDbType.NVarchar2)
@@ -688,7 +688,7 @@ namespace MesInterfacelib
                 // Takes the text before the first '-'. With no '-', INSTR returns 0, SUBSTR gets a
                 // length of -1 and yields NULL. Sensor_1 then ends up empty, because
                 // DBNull.ToString() returns an empty string.
-                string getsensor_sql = "select substr(:C_PSN,1,instr(:" + "C_PSN" + ", '-', 1, 1) - 1) as C_SENSOR_1  from dual";//获取sensor1
+                string getsensor_sql = "select substr(:C_PSN,1,instr(:C_PSN, '-', 1, 1) - 1) as C_SENSOR_1  from dual";//获取sensor1
                 OracleParameter[] oparams = new OracleParameter[] 
                 { oracleHelper.CreateInputParameter("C_PSN", QC_NO, OracleDbType.NVarchar2) 
                 };
@@ -699,7 +699,7 @@ namespace MesInterfacelib
                     // with '0' and the fraction to 2. For example, "12.5" becomes "012" and "05",
                     // giving "01205". LPAD also cuts longer input, so "1234.56" becomes "123" and
                     // "56".
-                    string getsensor_sql1 = "select lpad(substr(:C_SENSOR_1,1,instr(:" + "C_SENSOR_1" + ", '.', 1, 1) - 1),3,0)|| lpad(substr(:"+ "C_SENSOR_1" + ", instr(:" + "C_SENSOR_1" + ", '.', 1, 1) + 1), 2, 0) as C_SENSOR1  from dual";
+                    string getsensor_sql1 = "select lpad(substr(:C_SENSOR_1,1,instr(:C_SENSOR_1, '.', 1, 1) - 1),3,0)|| lpad(substr(:C_SENSOR_1, instr(:C_SENSOR_1, '.', 1, 1) + 1), 2, 0) as C_SENSOR1  from dual";
                     OracleParameter[] oparams1 = new OracleParameter[] 
                     { oracleHelper.CreateInputParameter("C_SENSOR_1", dt_getsensor.Rows[0][0], OracleDbType.NVarchar2) 
                     };
@@ -719,7 +719,7 @@ namespace MesInterfacelib
                     // Keeps the text before the second '-'. For "12.5-ABCDE3-manufacturing", that
                     // is "12.5-ABCDE3". With no second '-', the result is NULL and Sensor_2 stays
                     // empty.
-                    string getsensor_sql2 = "select substr(:C_PSN, 1, instr(:" + "C_PSN" + ", '-', 1, 2) - 1)as C_PSN from dual";
+                    string getsensor_sql2 = "select substr(:C_PSN, 1, instr(:C_PSN, '-', 1, 2) - 1)as C_PSN from dual";
                     OracleParameter[] oparams2 = new OracleParameter[] 
                     { oracleHelper.CreateInputParameter("C_PSN", QC_NO, OracleDbType.NVarchar2)
                     };
@@ -728,7 +728,7 @@ namespace MesInterfacelib
                     {
                         // Takes what follows the first '-' in the shortened text. Continuing the
                         // example, that is "ABCDE3".
-                        string getsensor_sql2_1 = "select substr(:C_PSN,instr(:" + "C_PSN" + ",'-',1,1)+1) as C_SENSOR_2 from dual";
+                        string getsensor_sql2_1 = "select substr(:C_PSN,instr(:C_PSN,'-',1,1)+1) as C_SENSOR_2 from dual";
                         OracleParameter[] oparams2_1 = new OracleParameter[] 
                         { oracleHelper.CreateInputParameter("C_PSN", dt_getsensor2.Rows[0][0], OracleDbType.NVarchar2) 
                         };
@@ -739,7 +739,7 @@ namespace MesInterfacelib
                             // padded or cut to 2. Exactly five characters get "00". "ABCDE3"
                             // becomes "ABCDE03", and a segment shorter than five characters stays
                             // as it is, because the NULL suffix is ignored by ||.
-                            string getsensor_sql2_1_1 = "select substr(:C_SENSOR_2,1,5)||decode(length(:" + "C_SENSOR_2" + "),5,'00',lpad(substr(:" + "C_SENSOR_2" + ",6),2,0))as C_SENSOR2 from dual";
+                            string getsensor_sql2_1_1 = "select substr(:C_SENSOR_2,1,5)||decode(length(:C_SENSOR_2),5,'00',lpad(substr(:C_SENSOR_2,6),2,0))as C_SENSOR2 from dual";
                             OracleParameter[] oparams2_1_1 = new OracleParameter[] 
                             { oracleHelper.CreateInputParameter("C_SENSOR_2", dt_getsensor2_1.Rows[0][0], OracleDbType.NVarchar2)
                             };
@@ -756,7 +756,7 @@ namespace MesInterfacelib
                 {
                     // Drops everything up to and including the first '-'. For "12.5-X-ABCDE", this
                     // leaves "X-ABCDE".
-                    string getsensor_sql3 = "select SUBSTR(:C_PSN, INSTR(:" + "C_PSN" + ", '-') + 1)as C_PSN from dual";
+                    string getsensor_sql3 = "select SUBSTR(:C_PSN, INSTR(:C_PSN, '-') + 1)as C_PSN from dual";
                     OracleParameter[] oparams3 = new OracleParameter[] 
                     { oracleHelper.CreateInputParameter("C_PSN", QC_NO, OracleDbType.NVarchar2) 
                     };
@@ -766,14 +766,14 @@ namespace MesInterfacelib
                         // Drops up to the next '-', which leaves "ABCDE" in the example. If no '-'
                         // remains, INSTR gives 0 and the whole text is kept, so "12.5-ABCDE3" ends
                         // up as "ABCDE3".
-                        string getsensor_sql3_1 = "select substr(:C_PSN,instr(:" + "C_PSN" + ",'-',1,1)+1) as C_SENSOR_2 from dual";
+                        string getsensor_sql3_1 = "select substr(:C_PSN,instr(:C_PSN,'-',1,1)+1) as C_SENSOR_2 from dual";
                         OracleParameter[] oparams3_1 = new OracleParameter[] 
                         { oracleHelper.CreateInputParameter("C_PSN", dt_getsensor3.Rows[0][0], OracleDbType.NVarchar2)
                         };
                         DataTable dt_getsensor3_1 = oracleHelper.ExecuteQuery(getsensor_sql3_1, oparams3_1);
                         if (dt_getsensor3_1.Rows.Count != 0)
                         {
-                            string getsensor_sql3_1_1 = "select substr(:C_SENSOR_2,1,5)||decode(length(:" + "C_SENSOR_2" + "),5,'00',lpad(substr(:" + "C_SENSOR_2" + ",6),2,0))as C_SENSOR2 from dual";
+                            string getsensor_sql3_1_1 = "select substr(:C_SENSOR_2,1,5)||decode(length(:C_SENSOR_2),5,'00',lpad(substr(:C_SENSOR_2,6),2,0))as C_SENSOR2 from dual";
                             OracleParameter[] oparams3_1_1 = new OracleParameter[] 
                             { oracleHelper.CreateInputParameter("C_SENSOR_2", dt_getsensor3_1.Rows[0][0], OracleDbType.NVarchar2)
                             };
