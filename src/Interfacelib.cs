@@ -533,7 +533,7 @@ namespace MesInterfacelib
             }
             catch (Exception ex)
             {
-                msg = ex.Message; ;
+                msg = ex.Message;
                 return 2;
             } 
         }
@@ -600,7 +600,7 @@ namespace MesInterfacelib
                 }
                 boards_Json = boards_Json.Trim('[', ']');
                 var j_object = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(boards_Json);
-                string tesetType = j_object["Item"].ToString();
+                string testType = j_object["Item"].ToString();
                 string HW_ID = j_object["Value"].ToString();
                 // Maps the serial again through the status table, so that G_SN_TEST_HW is always
                 // keyed by the unit serial rather than a customer serial. If no status row exists,
@@ -627,24 +627,24 @@ namespace MesInterfacelib
                 if (dtbl1.Rows.Count == 0)
                 {
                     //插入表SAJET.G_SN_TEST_HW
-                    string sqlsaveWEBSITE = "INSERT INTO SAJET.G_SN_TEST_HW(SN,TESTTYPE,TESTVALUE) VALUES(:SN,:TESTTYPE,:TESTVALUE)";
+                    string sqlInsertHW = "INSERT INTO SAJET.G_SN_TEST_HW(SN,TESTTYPE,TESTVALUE) VALUES(:SN,:TESTTYPE,:TESTVALUE)";
                     OracleParameter[] oParams3 = new OracleParameter[]
                     {
                         oracleHelper.CreateInputParameter("SN", SN, OracleDbType.NVarchar2),
-                        oracleHelper.CreateInputParameter("TESTTYPE",tesetType,OracleDbType.NVarchar2),
+                        oracleHelper.CreateInputParameter("TESTTYPE",testType,OracleDbType.NVarchar2),
                         oracleHelper.CreateInputParameter("TESTVALUE",HW_ID,OracleDbType.NVarchar2)
                     };
-                    oracleHelper.ExecuteNonQuery(sqlsaveWEBSITE, oParams3);
+                    oracleHelper.ExecuteNonQuery(sqlInsertHW, oParams3);
                 }
                 else
                 {
-                    string sqlupdateWEBSITE = "UPDATE SAJET.G_SN_TEST_HW SET TESTVALUE=:TESTVALUE,CREATETIME=SYSDATE WHERE SN=:SN";
+                    string sqlUpdateHW = "UPDATE SAJET.G_SN_TEST_HW SET TESTVALUE=:TESTVALUE,CREATETIME=SYSDATE WHERE SN=:SN";
                     OracleParameter[] oParams4 = new OracleParameter[]
                     {
                         oracleHelper.CreateInputParameter("TESTVALUE",HW_ID,OracleDbType.NVarchar2),
                         oracleHelper.CreateInputParameter("SN", SN, OracleDbType.NVarchar2),
                     };
-                    oracleHelper.ExecuteNonQuery(sqlupdateWEBSITE, oParams4);
+                    oracleHelper.ExecuteNonQuery(sqlUpdateHW, oParams4);
                 }
                 // Returns 1 after the write call completes. The number of rows affected is not
                 // checked.
@@ -678,7 +678,7 @@ namespace MesInterfacelib
                 // in SaveVariablesByStation_Json, so a missing Value throws and gives code 2.
                 boards_Json = boards_Json.Trim('[', ']');
                 var j_object = JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(boards_Json);
-                string tesetType = j_object["Item"].ToString();
+                string testType = j_object["Item"].ToString();
                 string QC_NO = j_object["Value"].ToString();
                 string Sensor = string.Empty;
                 string Sensor_1 = string.Empty;
